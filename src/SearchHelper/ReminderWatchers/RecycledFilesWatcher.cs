@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CleanMyPC.Common;
 using CleanMyPCService;
 using CleanMyPCService.WCFServices.TrashMonitor;
-using AlvarioReminderClientLib;
 using System;
 using System.Threading;
 

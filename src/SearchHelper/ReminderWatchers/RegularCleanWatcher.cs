@@ -1,6 +1,5 @@
 using CleanMyPC.Common;
 using CleanMyPCService;
-using Reminder;
 using System;
 using System.Threading;
 

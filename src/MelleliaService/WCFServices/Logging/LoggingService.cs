@@ -21,6 +21,7 @@ namespace CleanMyPCService.WCFServices.Logging
 		#region ILoggingService members
 		public void Log( string postData )
 		{
+			CleanMyPCService.Log( postData );
 		}
 
 		public void SendMassegeInPostData( string url, string postData )
@@ -90,7 +91,7 @@ namespace CleanMyPCService.WCFServices.Logging
 						if ( pos > 0 )
 						{
 							CleanMyPCService.Log( "SendStoredMessages :: pos > 0" );
-							string strPostData = parm.Data.Substring( pos + 5 );
+							string strPostData = parm.Data.Substring( pos + "&trackData=".Length );
 							url = parm.Data.Substring( 0, pos - 1 );
 							CleanMyPCService.Log( "SendStoredMessages :: url = " + url );
 							url = url.Substring( 14 );

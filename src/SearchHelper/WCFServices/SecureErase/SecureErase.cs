@@ -11,25 +11,25 @@ namespace CleanMyPCService.WCFServices.SecureErase
         /// <summary>
         /// Complains about an item that cannot be cleaned.
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ReportCannotEraseFiles(string[] paths, bool accessDenied);
 
         /// <summary>
         /// Called when finishes file size updating.
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ReportFilesChangingFinished(long currentSize);
 
         /// <summary>
         /// Called when progress status is changed.
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ProgressChanged(double currentProgress);
 
         /// <summary>
         /// Called when cleanup is successfully  finished by all types of invoking.
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CleanFinished(long cleanedSize, int numberOfCleanedItems, bool limitationDenied, bool securityDenied);
 
         /// <summary>

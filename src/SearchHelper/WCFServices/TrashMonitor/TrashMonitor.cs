@@ -2,7 +2,6 @@ using CleanMyPC.Common;
 using CleanMyPCService;
 using CleanMyPCService.WCFServices;
 using RegistryCleaner;
-using SynError;
 using System.ServiceModel;
 
 
@@ -10,16 +9,16 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
 {
     internal interface ITrashMonitorAppService
     {
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void UpdateSize(long currentSize);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CloseWindow();
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ProgressChanged(double currentProgress);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CleanFinished(long cleanedSize, bool limitationDenied, bool securityDenied);
     }
 

@@ -9,10 +9,10 @@ namespace CleanMyPCService.WCFServices.UsbMonitor
 {
     internal interface IUsbMonitorAppService
     {
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ProgressChanged(double currentProgress);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CleanFinished(long cleanedSize, int numberOfCleanedItems, bool limitationDenied, bool securityDenied);
 
         [OperationContract(IsOneWay = true)]

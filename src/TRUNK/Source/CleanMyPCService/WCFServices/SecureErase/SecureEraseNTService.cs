@@ -173,6 +173,25 @@ namespace CleanMyPCService.WCFServices.SecureErase
         }
 
         #endregion AddFilesOrDirectoriesToDelete
+
+        public bool RemoveFilesOrDirectoriesToDelete(string[] paths)
+        {
+            lock (sendingCallbacksLockObj)
+            {
+                if (cleaningInProgress)
+                    return false;
+                long updatedPathsSize;
+                lock (deleteListLockObj)
+                {
+                    deleteList.RemoveRange(paths);
+                    deleteList.Analyze();
+                    updatedPathsSize = deleteList.TotalSize;
+                }
+                if (registeredWindowClient != null)
+                    registeredWindowClient.ReportFilesChangingFinished(updatedPathsSize);
+                return true;
+            }
+        }
         
         #endregion Setup items for removing--
 

@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.ServiceModel;
+using System.Threading;
+using Common.Wcf;
+using CleanMyPC.Common.UpdateCore;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CleanMyPCService.Tests
+{
+    // the service as mono-service runs it, started and stopped by a test
+    public class RunningService : CleanMyPCService, IDisposable
+    {
+        public RunningService()
+        {
+            UsbDrives.MediaFolder = TestEnvironment.MediaFolder;
+            InternetHelper._systemTrackStats = TestEnvironment.TrackingAddress;
+            OnStart(new string[0]);
+        }
+
+        public new void Dispose()
+        {
+            OnStop();
+        }
+    }
+
+    public static class TestEnvironment
+    {
+        public static readonly string DataFolder = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string ClientsLog = Path.Combine(DataFolder, "clients.log");
+        public static readonly string MediaFolder = Path.Combine(DataFolder, "media");
+        public const string TrackingAddress = "http://127.0.0.1:8791/track/";
+
+        public static T Connect<T>(WCFServiceName name, string suffix, object callback = null)
+        {
+            Uri address = WCFHostParameters.GetDefaultHostParameters(name, suffix).AssociatedWCFUri.Address;
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            ChannelFactory<T> factory = callback == null ? new ChannelFactory<T>(binding, new EndpointAddress(address))
+                : new DuplexChannelFactory<T>(new InstanceContext(callback), binding, new EndpointAddress(address));
+            return factory.CreateChannel();
+        }
+
+        public static string[] ClientLines()
+        {
+            return File.Exists(ClientsLog) ? File.ReadAllLines(ClientsLog) : new string[0];
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int seconds = 15)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+    }
+}

@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 
 namespace FrontEnd
 {
@@ -12,8 +13,23 @@ namespace FrontEnd
         static void Main(string[] args)
         {
             string program = Assembly.GetEntryAssembly().Location;
-            File.AppendAllText(Path.Combine(Path.GetDirectoryName(program), "clients.log"),
-                Path.GetFileNameWithoutExtension(program) + " " + String.Join(" ", args) + Environment.NewLine);
+            string log = Path.Combine(Path.GetDirectoryName(program), "clients.log");
+            // Mono does not append atomically: programs started together take turns through a lock file
+            while (true)
+            {
+                try
+                {
+                    using (new FileStream(log + ".lock", FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose))
+                    {
+                        File.AppendAllText(log, Path.GetFileNameWithoutExtension(program) + " " + String.Join(" ", args) + Environment.NewLine);
+                        return;
+                    }
+                }
+                catch (IOException)
+                {
+                    Thread.Sleep(10);
+                }
+            }
         }
     }
 }

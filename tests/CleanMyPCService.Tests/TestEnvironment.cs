@@ -3,6 +3,7 @@ using System.IO;
 using System.ServiceModel;
 using System.Threading;
 using Common.Wcf;
+using CleanMyPC.Common;
 using CleanMyPC.Common.UpdateCore;
 using Xunit;
 
@@ -17,12 +18,28 @@ namespace CleanMyPCService.Tests
         {
             UsbDrives.MediaFolder = TestEnvironment.MediaFolder;
             InternetHelper._systemTrackStats = TestEnvironment.TrackingAddress;
+            File.Delete(TestEnvironment.ClientsLog);
             OnStart(new string[0]);
         }
 
         public new void Dispose()
         {
             OnStop();
+        }
+    }
+
+    public class Cleanup : IDisposable
+    {
+        private readonly System.Action action;
+
+        public Cleanup(System.Action action)
+        {
+            this.action = action;
+        }
+
+        public void Dispose()
+        {
+            action();
         }
     }
 
@@ -40,6 +57,32 @@ namespace CleanMyPCService.Tests
             ChannelFactory<T> factory = callback == null ? new ChannelFactory<T>(binding, new EndpointAddress(address))
                 : new DuplexChannelFactory<T>(new InstanceContext(callback), binding, new EndpointAddress(address));
             return factory.CreateChannel();
+        }
+
+        // writes UserSettings.xml with these elements; disposing deletes it
+        public static IDisposable UseSettings(string elements)
+        {
+            string path = Path.Combine(DataFolder, "UserSettings.xml");
+            File.WriteAllText(path, "<UserSettings>" + elements + "</UserSettings>");
+            UserSettings.Current.Refresh();
+            return new Cleanup(() => { File.Delete(path); UserSettings.Current.Refresh(); });
+        }
+
+        // a new empty folder whose path is lower-case, as CleanMyPCWacther takes paths
+        public static string NewFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "cmpc-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        // a file of that size moved into the folder, as a deletion into a recycle bin does
+        public static string MoveInFile(string folder, string name, int size)
+        {
+            string staged = Path.Combine(NewFolder(), name);
+            File.WriteAllBytes(staged, new byte[size]);
+            File.Move(staged, Path.Combine(folder, name));
+            return Path.Combine(folder, name);
         }
 
         public static string[] ClientLines()

@@ -1,0 +1,130 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using Common.Wcf;
+using CleanMyPCService.WCFServices.TrashMonitor;
+using Xunit;
+
+namespace CleanMyPCService.Tests
+{
+    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class TrashWindow : ITrashMonitorAppService
+    {
+        public readonly List<string> Calls = new List<string>();
+
+        private void Add(string call)
+        {
+            lock (Calls)
+                Calls.Add(call);
+        }
+
+        public bool Received(string call)
+        {
+            lock (Calls)
+                return Calls.Contains(call);
+        }
+
+        public void UpdateSize(long currentSize) { Add("UpdateSize " + currentSize); }
+        public void CloseWindow() { Add("CloseWindow"); }
+        public void ProgressChanged(double currentProgress) { Add("ProgressChanged " + currentProgress); }
+        public void CleanFinished(long cleanedSize, bool limitationDenied, bool securityDenied) { Add("CleanFinished " + cleanedSize + " " + limitationDenied + " " + securityDenied); }
+    }
+
+    public class TrashMonitorTests
+    {
+        private static string UseNewRecycleBin()
+        {
+            string bin = TestEnvironment.NewFolder();
+            CleanMyPCWacther.recycles = new List<string>() { bin };
+            return bin;
+        }
+
+        [Fact]
+        public void TrashOverTheLimitStartsCleanMyPCAndTheWindowCleansIt()
+        {
+            string bin = UseNewRecycleBin();
+            using (TestEnvironment.UseSettings("<AdvancedRecycleMonitorSize>1000</AdvancedRecycleMonitorSize>"))
+            using (new RunningService())
+            {
+                CleanMyPCWacther.RecycleBinTimerElapsed = true;
+                TestEnvironment.MoveInFile(bin, "first.txt", 600);
+                Directory.CreateDirectory(Path.Combine(bin, "folder"));
+                TestEnvironment.MoveInFile(Path.Combine(bin, "folder"), "second.txt", 700);
+                TestEnvironment.MoveInFile(bin, "third.txt", 500);
+                Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains("CleanMyPC TrashMonitor; 1800")));
+
+                TrashWindow window = new TrashWindow();
+                ITrashMonitorNTService client = TestEnvironment.Connect<ITrashMonitorNTService>(WCFServiceName.TrashMonitor, "", window);
+                client.RegisterWindow();
+                Assert.True(TestEnvironment.WaitUntil(() => window.Received("UpdateSize 1800")));
+                client.CleanTrashes(-1);
+                Assert.True(TestEnvironment.WaitUntil(() => window.Received("CleanFinished 1800 False False")));
+                Assert.Contains("ProgressChanged 100", window.Calls);
+                Assert.Empty(Directory.GetFileSystemEntries(bin));
+            }
+        }
+
+        [Fact]
+        public void TrashBackUnderTheLimitClosesTheWindow()
+        {
+            string bin = UseNewRecycleBin();
+            using (TestEnvironment.UseSettings("<AdvancedRecycleMonitorSize>1000</AdvancedRecycleMonitorSize>"))
+            using (new RunningService())
+            {
+                CleanMyPCWacther.RecycleBinTimerElapsed = true;
+                string big = TestEnvironment.MoveInFile(bin, "big.txt", 1500);
+                TrashWindow window = new TrashWindow();
+                Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains("CleanMyPC TrashMonitor; 1500")));
+                TestEnvironment.Connect<ITrashMonitorNTService>(WCFServiceName.TrashMonitor, "", window).RegisterWindow();
+                Assert.True(TestEnvironment.WaitUntil(() => window.Received("UpdateSize 1500")));
+
+                File.Delete(big);
+                TestEnvironment.MoveInFile(bin, "small.txt", 10);
+                Assert.True(TestEnvironment.WaitUntil(() => window.Received("CloseWindow")));
+            }
+        }
+
+        [Fact]
+        public void CleanSkipsWhatExceedsTheAvailableSize()
+        {
+            string bin = UseNewRecycleBin();
+            File.WriteAllBytes(Path.Combine(bin, "a.txt"), new byte[600]);
+            File.WriteAllBytes(Path.Combine(bin, "b.txt"), new byte[600]);
+            Assert.Equal("600 True False", Clean(700));
+            Assert.Single(Directory.GetFiles(bin));
+        }
+
+        [Fact]
+        public void CleanReportsAFileThatCannotBeDeleted()
+        {
+            string bin = UseNewRecycleBin();
+            File.WriteAllBytes(Path.Combine(bin, "a.txt"), new byte[600]);
+            string locked = Path.Combine(bin, "locked.txt");
+            File.WriteAllBytes(locked, new byte[300]);
+            Process.Start("chattr", "+i " + locked).WaitForExit();
+            try
+            {
+                Assert.Equal("600 False True", Clean(-1));
+                Assert.Equal(new[] { locked }, Directory.GetFiles(bin));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + locked).WaitForExit();
+            }
+        }
+
+        private static string Clean(long availableSize)
+        {
+            string finished = null;
+            CleanMyPCWacther.RefreshTrashSize();
+            CleanMyPCWacther.CleanFinished = (cleanedSize, limitationDenied, securityDenied) => finished = cleanedSize + " " + limitationDenied + " " + securityDenied;
+            CleanMyPCWacther.StartClean(availableSize);
+            TestEnvironment.WaitUntil(() => finished != null && !CleanMyPCWacther.cleaningInProgress);
+            CleanMyPCWacther.recycles = new List<string>();
+            CleanMyPCWacther.RefreshTrashSize();
+            return finished;
+        }
+    }
+}

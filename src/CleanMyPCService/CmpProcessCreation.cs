@@ -38,6 +38,9 @@ namespace CleanMyPCService
             try
             {
                 CleanMyPCService.Log("CmpProcessCreation: starting " + program + " " + args + " in session " + sessionId);
+                // Mono splits the arguments as a shell does, where a backslash escapes the next character
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    args = args.Replace("\\", "\\\\");
                 Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program), args).Dispose();
             }
             catch (Exception exc)

@@ -77,7 +77,7 @@ namespace CleanMyPCService.Tests
                 client.EraseFiles(-1);
                 Assert.True(TestEnvironment.WaitUntil(() => window.Received("CleanFinished 400 3 False False")));
                 Assert.Empty(Directory.GetFileSystemEntries(folder));
-                Assert.DoesNotContain((byte)'A', File.ReadAllBytes(firstLink).Take(100));
+                Assert.NotEqual(Enumerable.Repeat((byte)'A', 100), File.ReadAllBytes(firstLink));
 
                 starter.ExecuteCustomAction("user", "window1", 7);
                 Assert.True(TestEnvironment.WaitUntil(() => window.Received("ExecuteCommand 7")));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using Common.Wcf;
@@ -83,6 +84,13 @@ namespace CleanMyPCService.Tests
             File.WriteAllBytes(staged, new byte[size]);
             File.Move(staged, Path.Combine(folder, name));
             return Path.Combine(folder, name);
+        }
+
+        // what a watcher's private timer does when it comes due, for the timers of minutes and hours
+        public static void FireTimer(object watcher)
+        {
+            Timer timer = (Timer)watcher.GetType().GetField("updateTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(watcher);
+            timer.Change(0, Timeout.Infinite);
         }
 
         public static string[] ClientLines()

@@ -32,7 +32,7 @@ namespace CleanMyPC.Common
         // bytes; 0 turns the trash monitor off
         public long AdvancedRecycleMonitorSize { get; set; } = 1024L * 1024 * 1024;
         public int AdvancedSecureEraseLevel { get; set; } = 1;
-        public bool EnableSecureEraseDropAgent { get; set; } = true;
+        public bool EnableSecureEraseDropAgent { get; set; }
         public DateTime LastScanDate { get; set; }
         public ScanStatistics LastTimeScanned { get; set; } = new ScanStatistics();
 

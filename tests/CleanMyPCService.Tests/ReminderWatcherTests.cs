@@ -55,7 +55,7 @@ namespace CleanMyPCService.Tests
                 run.SetValue("NewApp", "\"/opt/newapp/newapp\" --tray");
                 Assert.True(TestEnvironment.WaitUntil(() => Reminded("ChangesOnAutorun NewApp /opt/newapp/newapp"), 40));
                 watcher.Stop();
-                Assert.False(TestEnvironment.ClientLines().Any(line => line.Contains("OldApp")));
+                Assert.DoesNotContain(TestEnvironment.ClientLines(), line => line.Contains("OldApp"));
                 run.DeleteValue("OldApp");
                 run.DeleteValue("NewApp");
             }
@@ -87,7 +87,7 @@ namespace CleanMyPCService.Tests
                 TestEnvironment.MoveInFile(bin, "$r123456.txt", 1000);
                 Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains("CleanMyPC TrashMonitor; 1000")));
                 Thread.Sleep(4000);
-                Assert.False(TestEnvironment.ClientLines().Any(line => line.StartsWith("ReminderSystem Recycled")));
+                Assert.DoesNotContain(TestEnvironment.ClientLines(), line => line.StartsWith("ReminderSystem Recycled"));
             }
         }
 

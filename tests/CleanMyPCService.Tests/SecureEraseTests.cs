@@ -11,23 +11,8 @@ using Xunit;
 
 namespace CleanMyPCService.Tests
 {
-    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class EraseWindow : ISecureEraseAppService
+    public class EraseWindow : RecordingWindow, ISecureEraseAppService
     {
-        public readonly List<string> Calls = new List<string>();
-
-        private void Add(string call)
-        {
-            lock (Calls)
-                Calls.Add(call);
-        }
-
-        public bool Received(string call)
-        {
-            lock (Calls)
-                return Calls.Contains(call);
-        }
-
         public void ReportCannotEraseFiles(string[] paths, bool accessDenied) { Add("ReportCannotEraseFiles " + string.Join(",", paths) + " " + accessDenied); }
         public void ReportFilesChangingFinished(long currentSize) { Add("ReportFilesChangingFinished " + currentSize); }
         public void ProgressChanged(double currentProgress) { Add("ProgressChanged " + currentProgress); }
@@ -102,6 +87,11 @@ namespace CleanMyPCService.Tests
                 Assert.Equal(new[] { locked }, deleteList.ForbiddenAccessDenied);
                 Assert.Equal(new[] { file }, deleteList.ToDelete.Keys);
                 Assert.Equal(10, deleteList.TotalSize);
+
+                deleteList.RemoveRange(new[] { file });
+                deleteList.Analyze();
+                Assert.Empty(deleteList.ToDelete);
+                Assert.Equal(new[] { missing, "/" }, deleteList.Forbidden);
             }
             finally
             {

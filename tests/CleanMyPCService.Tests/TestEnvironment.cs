@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.ServiceModel;
@@ -26,6 +27,25 @@ namespace CleanMyPCService.Tests
         public new void Dispose()
         {
             OnStop();
+        }
+    }
+
+    // a front-end window: the callbacks it received, in order
+    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class RecordingWindow
+    {
+        public readonly List<string> Calls = new List<string>();
+
+        protected void Add(string call)
+        {
+            lock (Calls)
+                Calls.Add(call);
+        }
+
+        public bool Received(string call)
+        {
+            lock (Calls)
+                return Calls.Contains(call);
         }
     }
 

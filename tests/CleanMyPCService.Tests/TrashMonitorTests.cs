@@ -9,23 +9,8 @@ using Xunit;
 
 namespace CleanMyPCService.Tests
 {
-    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class TrashWindow : ITrashMonitorAppService
+    public class TrashWindow : RecordingWindow, ITrashMonitorAppService
     {
-        public readonly List<string> Calls = new List<string>();
-
-        private void Add(string call)
-        {
-            lock (Calls)
-                Calls.Add(call);
-        }
-
-        public bool Received(string call)
-        {
-            lock (Calls)
-                return Calls.Contains(call);
-        }
-
         public void UpdateSize(long currentSize) { Add("UpdateSize " + currentSize); }
         public void CloseWindow() { Add("CloseWindow"); }
         public void ProgressChanged(double currentProgress) { Add("ProgressChanged " + currentProgress); }
@@ -63,6 +48,9 @@ namespace CleanMyPCService.Tests
                 Assert.True(TestEnvironment.WaitUntil(() => window.Received("CleanFinished 1800 False False")));
                 Assert.Contains("ProgressChanged 100", window.Calls);
                 Assert.Empty(Directory.GetFileSystemEntries(bin));
+
+                TestEnvironment.MoveInFile(bin, "again.txt", 1100);
+                Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains("CleanMyPC TrashMonitor; 1100")));
             }
         }
 

@@ -11,23 +11,8 @@ using Xunit;
 
 namespace CleanMyPCService.Tests
 {
-    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    public class UsbWindow : IUsbMonitorAppService
+    public class UsbWindow : RecordingWindow, IUsbMonitorAppService
     {
-        public readonly List<string> Calls = new List<string>();
-
-        private void Add(string call)
-        {
-            lock (Calls)
-                Calls.Add(call);
-        }
-
-        public bool Received(string call)
-        {
-            lock (Calls)
-                return Calls.Contains(call);
-        }
-
         public void ProgressChanged(double currentProgress) { Add("ProgressChanged " + currentProgress); }
         public void CleanFinished(long cleanedSize, int numberOfCleanedItems, bool limitationDenied, bool securityDenied) { Add("CleanFinished " + cleanedSize + " " + numberOfCleanedItems + " " + limitationDenied + " " + securityDenied); }
         public void CloseWindow() { Add("CloseWindow"); }
@@ -82,7 +67,7 @@ namespace CleanMyPCService.Tests
                 Directory.Delete(mounted, true);
                 PlugIn(NewDrive(100), "usbstick");
                 Thread.Sleep(2000);
-                Assert.Equal(1, TestEnvironment.ClientLines().Count(line => line.StartsWith("CleanMyPC UsbMount")));
+                Assert.Single(TestEnvironment.ClientLines(), line => line.StartsWith("CleanMyPC UsbMount"));
                 Directory.Delete(mounted, true);
             }
             File.Delete(Path.Combine(TestEnvironment.DataFolder, "UserLists.xml"));
@@ -97,7 +82,7 @@ namespace CleanMyPCService.Tests
             {
                 string mounted = PlugIn(NewDrive(), "emptystick");
                 Thread.Sleep(2000);
-                Assert.Equal(0, TestEnvironment.ClientLines().Count(line => line.StartsWith("CleanMyPC UsbMount")));
+                Assert.DoesNotContain(TestEnvironment.ClientLines(), line => line.StartsWith("CleanMyPC UsbMount"));
                 Directory.Delete(mounted, true);
             }
         }

@@ -22,7 +22,7 @@ namespace RegistryCleaner
         // call on the dispatcher thread that owns the result tree
         public RegScannerMasterClass()
         {
-            HelpfulClass.RegistryCleaner = new RegistryCleanerNode() { Name = "Registry" };
+            HelpfulClass.RegistryCleaner = new RegistryCleanerNode();
         }
 
         public void BeginScaningAll()
@@ -39,7 +39,7 @@ namespace RegistryCleaner
         private void ScanSharedDlls()
         {
             RegistryCleanerNode root = HelpfulClass.RegistryCleaner;
-            RegistryCleanerNode section = new RegistryCleanerNode() { Name = "SharedDLLs" };
+            RegistryCleanerNode section = new RegistryCleanerNode();
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SharedDllsKey))
             {
                 foreach (string path in key == null ? new string[0] : key.GetValueNames())

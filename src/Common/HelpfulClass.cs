@@ -11,7 +11,6 @@ namespace Common
 
     public class RegistryCleanerNode : DispatcherObject
     {
-        public string Name { get; set; }
         public List<string> Error { get; } = new List<string>();
         public List<RegistryCleanerNode> Children { get; } = new List<RegistryCleanerNode>();
         public long Size { get; set; }

@@ -52,22 +52,32 @@ namespace CleanMyPCService.Tests
             UserLists.Current.FlashList.Clear();
             using (new RunningService())
             {
+                // two drives plugged in together: each window registers and cleans its own
                 string mounted = PlugIn(NewDrive(100, 200), "usbstick");
-                Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains(@"CleanMyPC UsbMount; USBSTOR\usbstick; 300")));
+                string other = PlugIn(NewDrive(400), "otherstick");
+                Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains(@"CleanMyPC UsbMount; USBSTOR\usbstick; 300")
+                    && TestEnvironment.ClientLines().Contains(@"CleanMyPC UsbMount; USBSTOR\otherstick; 400")));
 
                 UsbWindow window = new UsbWindow();
+                UsbWindow otherWindow = new UsbWindow();
                 IUsbMonitorNTService client = TestEnvironment.Connect<IUsbMonitorNTService>(WCFServiceName.UsbMonitor, "USBSTOR_usbstick", window);
+                IUsbMonitorNTService otherClient = TestEnvironment.Connect<IUsbMonitorNTService>(WCFServiceName.UsbMonitor, "USBSTOR_otherstick", otherWindow);
                 Assert.True(client.RegisterWindow());
+                Assert.True(otherClient.RegisterWindow());
                 client.CleanTrashes(-1);
-                Assert.True(TestEnvironment.WaitUntil(() => window.Received("CleanFinished 300 2 False False")));
+                otherClient.CleanTrashes(-1);
+                Assert.True(TestEnvironment.WaitUntil(() => window.Received("CleanFinished 300 2 False False") && otherWindow.Received("CleanFinished 400 1 False False")));
                 Assert.Empty(Directory.GetFiles(Path.Combine(mounted, "$RECYCLE.BIN")));
+                Assert.Empty(Directory.GetFiles(Path.Combine(other, "$RECYCLE.BIN")));
+                otherClient.CancelCleanTrashes();
+                Directory.Delete(other, true);
 
                 client.AddToIgnoreList();
                 client.CancelCleanTrashes();
                 Directory.Delete(mounted, true);
                 PlugIn(NewDrive(100), "usbstick");
                 Thread.Sleep(2000);
-                Assert.Single(TestEnvironment.ClientLines(), line => line.StartsWith("CleanMyPC UsbMount"));
+                Assert.Single(TestEnvironment.ClientLines(), line => line.StartsWith(@"CleanMyPC UsbMount; USBSTOR\usbstick"));
                 Directory.Delete(mounted, true);
             }
             File.Delete(Path.Combine(TestEnvironment.DataFolder, "UserLists.xml"));

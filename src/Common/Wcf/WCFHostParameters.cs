@@ -10,6 +10,9 @@ namespace Common.Wcf
     {
         // one port a service name: Mono opens one listener per port
         public const int BasePort = 8730;
+        // a host with a suffix (a drive, an erase client) gets a port of its own, the same in every process
+        public const int SuffixBasePort = 9000;
+        public const int SuffixPortCount = 1000;
 
         public WCFServiceName Name { get; set; }
         public string Suffix { get; set; }
@@ -17,7 +20,20 @@ namespace Common.Wcf
 
         public Uri Address
         {
-            get { return new Uri(String.Format("net.tcp://localhost:{0}/CleanMyPC/{1}/{2}", BasePort + (int)Name, Name, Suffix)); }
+            get { return new Uri(String.Format("net.tcp://localhost:{0}/CleanMyPC/{1}/{2}", Port, Name, Suffix)); }
+        }
+
+        private int Port
+        {
+            get
+            {
+                if (String.IsNullOrEmpty(Suffix))
+                    return BasePort + (int)Name;
+                uint hash = 2166136261;
+                foreach (char c in Name + "/" + Suffix)
+                    hash = (hash ^ c) * 16777619;
+                return SuffixBasePort + (int)(hash % SuffixPortCount);
+            }
         }
 
         public static string GetSuffixFromId(string id)

@@ -22,6 +22,8 @@ namespace CleanMyPCService.Tests
             InternetHelper._systemTrackStats = TestEnvironment.TrackingAddress;
             File.Delete(TestEnvironment.ClientsLog);
             OnStart(new string[0]);
+            // the recycle bins' first count done, so that what a test moves in comes through the watcher
+            TestEnvironment.WaitUntil(() => CleanMyPCWacther.SizeComputed);
         }
 
         public new void Dispose()

@@ -49,6 +49,7 @@ namespace CleanMyPCService.Tests
                 Assert.Contains("ProgressChanged 100", window.Calls);
                 Assert.Empty(Directory.GetFileSystemEntries(bin));
 
+                Assert.True(TestEnvironment.WaitUntil(() => !CleanMyPCWacther.cleaningInProgress));
                 TestEnvironment.MoveInFile(bin, "again.txt", 1100);
                 Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains("CleanMyPC TrashMonitor; 1100")));
             }

@@ -362,7 +362,7 @@ namespace CleanMyPCService
                     root = "c";
                 long number;
                 valid = ((SystemProfiler.OsVersion >= SystemProfiler.OS.Win8) && (dir.StartsWith(@"$R", StringComparison.OrdinalIgnoreCase)) && (dir.Length == 8) && (File.Exists(Path.Combine(folder, @"$I" + fileName.Substring(2, fileName.Length - 2)))))
-                    || ((SystemProfiler.OsVersion < SystemProfiler.OS.Win8) && (dir.StartsWith(@"$Recycle.Bin\" + root, StringComparison.OrdinalIgnoreCase) && (long.TryParse(dir.Substring(2, dir.Length - 2), out number))));
+                    || ((SystemProfiler.OsVersion < SystemProfiler.OS.Win8) && (dir.StartsWith("D" + root, StringComparison.OrdinalIgnoreCase) && (long.TryParse(dir.Substring(2, dir.Length - 2), out number))));
             }
             return valid;
         }

@@ -61,7 +61,12 @@ namespace SearchHelper
         private static long GetSize(FileSystemInfo entry)
         {
             DirectoryInfo folder = entry as DirectoryInfo;
-            return folder == null ? ((FileInfo)entry).Length : folder.GetFiles("*", SearchOption.AllDirectories).Sum(file => file.Length);
+            if (folder == null)
+                return ((FileInfo)entry).Length;
+            // skips the folders it cannot read, as CleanMyPCWacther counts the recycle bins
+            long size = 0;
+            FileIOHelper.FindAllFileSystemEntries(folder, "*", folders => { }, files => size += files.Sum(file => file.Length), false, false);
+            return size;
         }
 
         // deletes the trash folders' content as CleanMyPCWacther.StartClean does

@@ -17,13 +17,13 @@ namespace CleanMyPCService.WCFServices.CmpDataFiles
 
         public byte[] GetCleanMyPCDataFileContent( string fileName )
         {
-            string path = System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, fileName );
+            string path = System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, System.IO.Path.GetFileName( fileName ) );
             return System.IO.File.Exists( path ) ? System.IO.File.ReadAllBytes( path ) : null;
         }
 
         public void SaveCleanMyPCDataFileContent( string fileName, byte[] content )
         {
-            System.IO.File.WriteAllBytes( System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, fileName ), content );
+            System.IO.File.WriteAllBytes( System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, System.IO.Path.GetFileName( fileName ) ), content );
         }
         #endregion
     }

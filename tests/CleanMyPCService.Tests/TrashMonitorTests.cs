@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
+using System.Threading;
 using Common.Wcf;
 using CleanMyPCService.WCFServices.TrashMonitor;
 using Xunit;
@@ -33,11 +35,14 @@ namespace CleanMyPCService.Tests
             using (TestEnvironment.UseSettings("<AdvancedRecycleMonitorSize>1000</AdvancedRecycleMonitorSize>"))
             using (new RunningService())
             {
-                CleanMyPCWacther.RecycleBinTimerElapsed = true;
                 TestEnvironment.MoveInFile(bin, "first.txt", 600);
-                Directory.CreateDirectory(Path.Combine(bin, "folder"));
-                TestEnvironment.MoveInFile(Path.Combine(bin, "folder"), "second.txt", 700);
+                string folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.NewFolder(), "folder")).FullName;
+                TestEnvironment.MoveInFile(folder, "second.txt", 700);
+                Directory.Move(folder, Path.Combine(bin, "folder"));
                 TestEnvironment.MoveInFile(bin, "third.txt", 500);
+                // Mono raises the watcher's events on several threads at once: once all is counted, the recycle detector's timer reports it
+                Assert.True(TestEnvironment.WaitUntil(() => CleanMyPCWacther.TrashSize == 1800));
+                ((Timer)typeof(RecycleDetector).GetField("timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Change(0, Timeout.Infinite);
                 Assert.True(TestEnvironment.WaitUntil(() => TestEnvironment.ClientLines().Contains("CleanMyPC TrashMonitor; 1800")));
 
                 TrashWindow window = new TrashWindow();
@@ -70,6 +75,7 @@ namespace CleanMyPCService.Tests
                 Assert.True(TestEnvironment.WaitUntil(() => window.Received("UpdateSize 1500")));
 
                 File.Delete(big);
+                Assert.True(TestEnvironment.WaitUntil(() => CleanMyPCWacther.TrashSize == 0));
                 TestEnvironment.MoveInFile(bin, "small.txt", 10);
                 Assert.True(TestEnvironment.WaitUntil(() => window.Received("CloseWindow")));
             }

@@ -90,7 +90,7 @@ namespace AntiDebugging
         {
             int capacity = 260;
             StringBuilder className = new StringBuilder(capacity);
-            int length = GetClassName(hWnd, className,
+            GetClassName(hWnd, className,
                                                      className.Capacity);
             return className.ToString();
         }
@@ -138,14 +138,14 @@ namespace AntiDebugging
                     }
                     finally
                     {
-                        Int32 closeResult = CloseHandle(processHandle);
+                        CloseHandle(processHandle);
                     }
                 }
 
                 bool invalidHandleTrapped = false;
                 try
                 {
-                    Int32 invalidCloseResult = CloseHandle(new IntPtr(0x12345678));
+                    CloseHandle(new IntPtr(0x12345678));
                 }
                 catch
                 {
@@ -160,7 +160,7 @@ namespace AntiDebugging
                 {
 
                     debuggerWindowFound = false;
-                    int enumResult = enumWindows(FindDebuggerWindow, IntPtr.Zero);
+                    enumWindows(FindDebuggerWindow, IntPtr.Zero);
                     if (debuggerWindowFound)
                         return true;
                 }

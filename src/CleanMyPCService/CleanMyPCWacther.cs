@@ -428,7 +428,7 @@ namespace CleanMyPCService
         private static void RemoveDirectoryFromDeleteCollections(string fullPath)
         {
             long deletedFolderSize = 0L;
-            bool deletedFolder = DirectoriesToDelete.Remove(fullPath);
+            DirectoriesToDelete.Remove(fullPath);
             List<string> filesToRemove = new List<string>();
             foreach (var pair in FilesToDelete)
             {
@@ -441,7 +441,7 @@ namespace CleanMyPCService
 
             foreach (string item in filesToRemove)
             {
-                bool deletedFile = FilesToDelete.Remove(item);
+                FilesToDelete.Remove(item);
             }
             for (int i = DirectoriesToDelete.Count - 1; i >= 0; i--)
             {

@@ -123,8 +123,6 @@ namespace CleanMyPCService.ReminderWatchers
 
         private void OnRegistryScanCompleted()
         {
-            DateTime dt = DateTime.Now;
-
             if(Common.HelpfulClass.RegistryCleaner.Error.Count > 100)
             {
                 CmpProcessCreation.StartReminderSystem(

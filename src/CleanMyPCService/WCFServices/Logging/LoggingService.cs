@@ -41,7 +41,7 @@ namespace CleanMyPCService.WCFServices.Logging
 						Dispatcher.Run();//запускаем  обработчик  сообщений
 					}
 					) { IsBackground = true, Name = "Send Loop Params", CurrentCulture = Thread.CurrentThread.CurrentCulture, CurrentUICulture = Thread.CurrentThread.CurrentUICulture }.Start();
-					bool res = ev.WaitOne();
+					ev.WaitOne();
 					CleanMyPCService.Log( "SendMassegeInPostData :: Created and started!" );
 
 					new Thread( StartInfiniteSendMessagesLoop ) { IsBackground = true, Name = "Infinite Send Messages Loop", CurrentCulture = Thread.CurrentThread.CurrentCulture, CurrentUICulture = Thread.CurrentThread.CurrentUICulture }.Start();
@@ -63,7 +63,7 @@ namespace CleanMyPCService.WCFServices.Logging
 			while ( true )
 			{
 				CleanMyPCService.Log( "StartInfiniteSendMessagesLoop :: Looping..." );
-				object obj = sendLoopParams.CurrentDispatcher.Invoke( sendLoopParams.SendingLoopPriority, (ThreadStart)SendStoredMessages );
+				sendLoopParams.CurrentDispatcher.Invoke( sendLoopParams.SendingLoopPriority, (ThreadStart)SendStoredMessages );
 				CleanMyPCService.Log( "StartInfiniteSendMessagesLoop :: Loop ended and sleeping..." );
 				Thread.Sleep( sendLoopParams.LoopDelay );
 			}
@@ -136,9 +136,9 @@ namespace CleanMyPCService.WCFServices.Logging
 			if ( ms != null )//значит вернулся ответ и мы можем попробовать прочитать его
 			{
 				CleanMyPCService.Log( "SendDataCompletedCallback :: ms != null and ms.Seek" );
-				long count = ms.Seek( 0, System.IO.SeekOrigin.Begin );
+				ms.Seek( 0, System.IO.SeekOrigin.Begin );
 				byte[] data = new byte[ms.Length];
-				int res = ms.Read( data, 0, data.Length );
+				ms.Read( data, 0, data.Length );
 				ms.Close();
 				string posRes = System.Text.Encoding.UTF8.GetString( data ).ToLower();
 				CleanMyPCService.Log( "SendDataCompletedCallback :: posRes = " + posRes );

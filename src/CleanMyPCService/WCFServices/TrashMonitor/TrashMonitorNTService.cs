@@ -133,7 +133,7 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
         //The given client register itself to receive callbacks from the service
         public void RegisterWindow()
         {
-            bool b = RegisterWindow2();
+            RegisterWindow2();
         }
 
         public bool RegisterWindow2()

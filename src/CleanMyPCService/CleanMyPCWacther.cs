@@ -43,15 +43,15 @@ namespace CleanMyPCService
         private static bool recycleBinTimerElapsed = false;
         private static long trashSize = 0L;
         private static int _skip = 0;
-        private static int _ink = 1;
+        private static int _skipFactor = 1;
         private static DateTime _dateTime = DateTime.UtcNow;
         private static DateTime _dateTimeHour = DateTime.UtcNow;
 
         internal static void Skip()
         {
-            if (DateTime.UtcNow > _dateTimeHour.AddHours(1d)) { _ink = 1; _dateTimeHour = DateTime.UtcNow; }
-            _skip += 60 * _ink;
-            _ink *= 2;
+            if (DateTime.UtcNow > _dateTimeHour.AddHours(1d)) { _skipFactor = 1; _dateTimeHour = DateTime.UtcNow; }
+            _skip += 60 * _skipFactor;
+            _skipFactor *= 2;
         }
 
         internal static void SkipZero()
@@ -69,27 +69,27 @@ namespace CleanMyPCService
             add
             {
                 Action<string> original;
-                var d = fileSystemEntryDeletedHandler;
+                var current = fileSystemEntryDeletedHandler;
                 do
                 {
-                    original = d;
-                    var a2 = (Action<string>)Delegate.Combine(original, value);
-                    d = Interlocked.CompareExchange(ref fileSystemEntryDeletedHandler, a2, original);
+                    original = current;
+                    var updated = (Action<string>)Delegate.Combine(original, value);
+                    current = Interlocked.CompareExchange(ref fileSystemEntryDeletedHandler, updated, original);
                 }
-                while (d != original);
+                while (current != original);
             }
 
             remove
             {
                 Action<string> original;
-                var d = fileSystemEntryDeletedHandler;
+                var current = fileSystemEntryDeletedHandler;
                 do
                 {
-                    original = d;
-                    var a2 = (Action<string>)Delegate.Remove(original, value);
-                    d = Interlocked.CompareExchange(ref fileSystemEntryDeletedHandler, a2, original);
+                    original = current;
+                    var updated = (Action<string>)Delegate.Remove(original, value);
+                    current = Interlocked.CompareExchange(ref fileSystemEntryDeletedHandler, updated, original);
                 }
-                while (d != original);
+                while (current != original);
             }
         }
 

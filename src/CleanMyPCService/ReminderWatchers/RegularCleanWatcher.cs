@@ -70,11 +70,11 @@ namespace CleanMyPCService.ReminderWatchers
                     bool? mustUpdate = null;
                     UserSettings.Current.Refresh();
 
-                    DateTime dlp = UserSettings.Current.LastScanDate;
-                    CleanMyPCService.Log("CheckTimeForClean LastScanDate: " + dlp);
+                    DateTime lastScanDate = UserSettings.Current.LastScanDate;
+                    CleanMyPCService.Log("CheckTimeForClean LastScanDate: " + lastScanDate);
                     long fs = -1;
 
-                    if(dlp.Year > 2000)
+                    if(lastScanDate.Year > 2000)
                     {
                         CleanMyPCService.Log("CheckTimeForClean DateTime.Y > 2000");
                         mustUpdate = true;
@@ -99,7 +99,7 @@ namespace CleanMyPCService.ReminderWatchers
                             CmpProcessCreation.StartReminderSystem(
                                     string.Format(
                                     "{0} {1} {2} {3}",
-                                    new object[] {"SupportFiresPopups", mustUpdate.Value, dlp, fs}), -1);
+                                    new object[] {"SupportFiresPopups", mustUpdate.Value, lastScanDate, fs}), -1);
                         }
                         else
                         {

@@ -40,7 +40,7 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
 
         private Timer _tTimer;
         private long _newSize;
-        private bool _newSizeValue = false;
+        private bool _hasNewSize = false;
 
         #endregion
 
@@ -66,9 +66,9 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
         {
             try
             {
-                if (_newSizeValue)
+                if (_hasNewSize)
                 {
-                    _newSizeValue = false;
+                    _hasNewSize = false;
                     long newSize = _newSize;
                     CleanMyPCService.Log("TrashMonitorNTService.CallbackMethod");
                     // lock only here , to wait for other to finish
@@ -239,7 +239,7 @@ namespace CleanMyPCService.WCFServices.TrashMonitor
         private void UpdateSize(long newSize)
         {
             _newSize = newSize;
-            _newSizeValue = true;
+            _hasNewSize = true;
         }
 
         private void SendProgressChanged(double progress)

@@ -123,7 +123,7 @@ namespace AntiDebugging
 
                 uint processId = GetCurrentProcessId();
                 IntPtr processHandle =
-                    OpenProcess(ProcessQueryInformationAccess, 0, processId);
+                    OpenProcess(ProcessQueryInformationAccess, InheritHandleFalse, processId);
                 if (processHandle != IntPtr.Zero)
                 {
                     try

@@ -32,7 +32,7 @@ namespace CleanMyPCService.ReminderWatchers
 			lock ( stoppingLockObj )
 			{
 				stopped = false;
-				updateTimer.Change( TimeSpan.FromSeconds( 30 ), TimeSpan.FromMilliseconds( -1 ) );
+				updateTimer.Change( TimeSpan.FromSeconds( 30 ), TimeSpan.FromMilliseconds( Timeout.Infinite ) );
 			}
 		}
 		public void Stop()
@@ -94,7 +94,7 @@ namespace CleanMyPCService.ReminderWatchers
 			lock ( stoppingLockObj )
 			{
 				if ( !stopped )
-					updateTimer.Change( TimeSpan.FromSeconds( 30 ), TimeSpan.FromMilliseconds( -1 ) );
+					updateTimer.Change( TimeSpan.FromSeconds( 30 ), TimeSpan.FromMilliseconds( Timeout.Infinite ) );
 			}
 		}
 

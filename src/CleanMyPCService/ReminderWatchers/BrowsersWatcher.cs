@@ -87,7 +87,7 @@ namespace CleanMyPCService.ReminderWatchers
 			lock ( stoppingLockObj )
 			{
 				stopped = false;
-				updateTimer.Change( TimeSpan.Zero, TimeSpan.FromMilliseconds( -1 ) );
+				updateTimer.Change( TimeSpan.Zero, TimeSpan.FromMilliseconds( Timeout.Infinite ) );
 			}
 		}
 		public void Stop()
@@ -146,7 +146,7 @@ namespace CleanMyPCService.ReminderWatchers
 			lock ( stoppingLockObj )
 			{
 				if ( !stopped )
-					updateTimer.Change( TimeSpan.FromSeconds( 60 ), TimeSpan.FromMilliseconds( -1 ) );
+					updateTimer.Change( TimeSpan.FromSeconds( 60 ), TimeSpan.FromMilliseconds( Timeout.Infinite ) );
 			}
 		}
 	}

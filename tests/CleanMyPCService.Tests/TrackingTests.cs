@@ -30,7 +30,7 @@ namespace CleanMyPCService.Tests
             string bodiesPath = Path.Combine(TestEnvironment.NewFolder(), "tracking.log");
             TrackingServer.TrackingServer server = new TrackingServer.TrackingServer(TestEnvironment.TrackingAddress, bodiesPath);
             string serviceLog = Path.Combine(TestEnvironment.DataFolder, "CleanMyPCService.log");
-            long logLength = new FileInfo(serviceLog).Length;
+            long logLength = File.Exists(serviceLog) ? new FileInfo(serviceLog).Length : 0;
             using (new RunningService())
             {
                 ILoggingService client = TestEnvironment.Connect<ILoggingService>(WCFServiceName.Logging, "");
